@@ -77,6 +77,10 @@ public sealed partial class WorkspacePreviewWindow : Window
     /// both together.
     /// </summary>
     private DispatcherTimer updateTimer = new() { Interval = TimeSpan.FromHours(4) };
+    /// <summary>
+    /// The lifetime token source lets background work started by the window observe cancellation
+    /// tied to the window's lifetime.
+    /// </summary>
     private CancellationTokenSource lifetime = new();
     private ComboBox channel = new()
     {
@@ -95,6 +99,10 @@ public sealed partial class WorkspacePreviewWindow : Window
     /// started twice.
     /// </summary>
     private Dictionary<string, Task<FrameworkElement>> liveViews = new();
+    /// <summary>
+    /// Processes and live views started by the window are kept here so they can be found again and
+    /// cleaned up when the window goes away.
+    /// </summary>
     private List<Process> ownedProcesses = new();
     private List<WebView2CompositionControl> liveBrowsers = new();
     /// <summary>
@@ -119,6 +127,10 @@ public sealed partial class WorkspacePreviewWindow : Window
     private TextBlock modelProgressTitle = Label("", 13, Ink);
     private TextBlock modelProgressDetails = Label("", 11, Muted);
     private TextBlock modelProgressElapsed = Label("", 11, Muted);
+    /// <summary>
+    /// The stopwatch and timer pair lets the model progress panel show elapsed time that refreshes
+    /// independently of progress reports.
+    /// </summary>
     private Stopwatch modelProgressClock = new();
     private DispatcherTimer modelProgressTimer = new() { Interval = TimeSpan.FromSeconds(1) };
     private List<Button> localInventoryCommands = new();

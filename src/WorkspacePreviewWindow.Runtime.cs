@@ -200,7 +200,7 @@ if (window === window.top && location.origin === ORIGIN) {
                 id = document.RootElement.GetProperty("id").GetString();
                 // Without a valid GUID id there is nothing to reply to, so the message is dropped;
                 // the page's own 15 s timer ends its promise.
-                if (!Guid.TryParse(id, out _)) return;
+                if (!Guid.TryParse(id, out Guid _)) return;
                 var code = document.RootElement.GetProperty("code").GetString() ?? "";
                 // Pairing codes are exactly six characters from A-Z and 2-9, for example "K7QX2M".
                 if (!System.Text.RegularExpressions.Regex.IsMatch(code, "^[A-Z2-9]{6}$")) throw new InvalidOperationException("Invalid pairing code");

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Soldetix.EndUserInstaller;
+
+public sealed partial class InstallerWindow : Window
+{
+}
