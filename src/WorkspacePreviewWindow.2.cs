@@ -388,6 +388,9 @@ public sealed partial class WorkspacePreviewWindow : Window
         // handle first exists.
         SourceInitialized += (_, _) => {
             if (Icon != null) IconImage.ApplyWindowIcon(this, Icon);
+            // Attribute 20 is immersive dark mode, so the title bar follows the dark window.
+            var dark = 1;
+            DwmSetWindowAttribute(new WindowInteropHelper(this).Handle, 20, ref dark, sizeof(int));
         };
         PreviewKeyDown += (_, parameters) => {
             // Escape cancels only while a model wait is being timed. Otherwise the key passes

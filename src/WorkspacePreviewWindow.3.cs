@@ -106,11 +106,7 @@ public sealed partial class WorkspacePreviewWindow : Window
         link.MouseEnter += (_, _) => brush.Color = Color.FromRgb(167, 206, 255); link.MouseLeave += (_, _) => brush.Color = Color.FromRgb(112, 184, 255);
         return new TextBlock { FontSize = 12, Margin = new(6, 5, 12, 5), Inlines = { link } };
     }
-    /// <summary>
-    /// A non-empty environment override wins and is made absolute. Otherwise use the per-user
-    /// Programs folder.
-    /// </summary>
-    static string InstalledRoot => Environment.GetEnvironmentVariable("CODY_COMPILED_INSTALL_ROOT") is { Length: > 0 } value ? Path.GetFullPath(value) : Path.Combine(InstallerWindow.LocalDataRoot(), "Programs", "Soldetix-Orchestrator");
+    static string InstalledRoot => InstallerWindow.InstalledRoot;
     async Task CheckUpdatesAsync()
     {
         // Ignore re-entry from the button and the timer while a check is already running, and

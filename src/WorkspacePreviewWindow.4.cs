@@ -106,7 +106,8 @@ public sealed partial class WorkspacePreviewWindow : Window
     }
     private async Task InitializeBrowserAsync()
     {
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Soldetix-WorkspacePreview", "WebView2");
+        // The same folder is emptied at each start, so no stale site data carries over.
+        var folder = Launcher.DefaultBrowserDirectory(AppLifetimeController.GenerationDirectory);
         var environment = await CoreWebView2Environment.CreateAsync(null, folder);
         await siteBrowser!.EnsureCoreWebView2Async(environment);
         var web = siteBrowser.CoreWebView2; web.Settings.AreHostObjectsAllowed = false; web.Settings.IsWebMessageEnabled = false;

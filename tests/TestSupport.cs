@@ -31,3 +31,27 @@ sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> answer) : Htt
 
     public static HttpResponseMessage Text(string body, HttpStatusCode code = HttpStatusCode.OK) => new(code) { Content = new StringContent(body) };
 }
+
+/// <summary>Tests that set environment variables run one at a time, apart from all others.</summary>
+[CollectionDefinition("environment", DisableParallelization = true)]
+public class EnvironmentCollection { }
+
+/// <summary>Sets environment variables for one test and puts the old values back afterwards.</summary>
+sealed class EnvScope : IDisposable
+{
+    readonly Dictionary<string, string?> previous = new();
+
+    public EnvScope(params (string name, string? value)[] values)
+    {
+        foreach (var (name, value) in values)
+        {
+            previous[name] = Environment.GetEnvironmentVariable(name);
+            Environment.SetEnvironmentVariable(name, value);
+        }
+    }
+
+    public void Dispose()
+    {
+        foreach (var (name, value) in previous) Environment.SetEnvironmentVariable(name, value);
+    }
+}
