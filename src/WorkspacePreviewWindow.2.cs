@@ -221,11 +221,10 @@ public sealed partial class WorkspacePreviewWindow : Window
         expandedOnly.Add(sessionInfo);
         sidebarContent.Children.Add(sessionInfo);
 
-        // The manual check is called with arguments that differ from the timer and channel-change
-        // calls, which use the defaults.
-        updateButton = Nav("\uE72C", "Check for updates", "check-updates", () => CheckForUpdates(false, true));
+        // The manual check is called as the timer and channel-change calls are, with the defaults.
+        updateButton = Nav("\uE72C", "Check for updates", "check-updates", () => CheckForUpdates());
         sidebarContent.Children.Add(updateButton);
-        installUpdate = Nav("\uE896", "Install update", "install-update", () => StartUpdate(true));
+        installUpdate = Nav("\uE896", "Install update", "install-update", () => InstallUpdate());
         // Install update stays hidden until an update check makes it visible.
         installUpdate.Visibility = Visibility.Collapsed;
         sidebarContent.Children.Add(installUpdate);
@@ -253,7 +252,7 @@ public sealed partial class WorkspacePreviewWindow : Window
         connectPC = Nav("\uE968", "Connect PC", "connect-pc", () => ShowView("connect-pc"));
         footerActions.Children.Add(connectPC);
 
-        externalWeb = Nav("\uE774", "Open in browser", "external-web", OpenExternalWeb);
+        externalWeb = Nav("\uE774", "Open in browser", "external-web", () => OpenWebInBrowser());
         externalTerminal = Nav("\uE756", "Open CMD terminal", "external-terminal", OpenCMDTerminal);
         // Several sidebar pieces are put into expandedOnly, meaning they show only while the
         // sidebar is expanded.
