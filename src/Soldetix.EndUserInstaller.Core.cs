@@ -157,6 +157,46 @@ internal static class ReleaseManifest
         }
         catch { document.Dispose(); throw; }
     }
+
+    internal static JsonElement Asset(JsonDocument manifest, string id)
+    {
+        foreach (var asset in manifest.RootElement.GetProperty("assets").EnumerateArray())
+            if (asset.TryGetProperty("id", out var value) && value.GetString() == id) return asset;
+        throw new InvalidDataException($"The release manifest has no {id} asset.");
+    }
+
+    /// <summary>
+    /// Fetches an asset's "url" to destination: an HTTPS URL, or a path beside a local manifest.
+    /// </summary>
+    internal static async Task DownloadAssetAsync(HttpClient http, string manifestSource, JsonElement asset, string destination, CancellationToken cancellation = default)
+    {
+        var url = asset.GetProperty("url").GetString() ?? "";
+        var manifest = Normalize(manifestSource)!;
+        var localManifest = !(Uri.TryCreate(manifest, UriKind.Absolute, out var manifestUri) && manifestUri.Scheme == Uri.UriSchemeHttps);
+        var remote = Uri.TryCreate(url, UriKind.Absolute, out var uri) && !uri.IsFile;
+        if (remote && uri!.Scheme != Uri.UriSchemeHttps || !remote && !localManifest)
+            throw new InvalidDataException("A release asset must be an HTTPS URL or a path beside a local manifest.");
+        await using var source = remote
+            ? await http.GetStreamAsync(uri, cancellation)
+            : File.OpenRead(Path.GetFullPath(url, Path.GetDirectoryName(manifest)!));
+        await using var target = File.Create(destination);
+        await source.CopyToAsync(target, cancellation);
+    }
+
+    /// <summary>
+    /// Throws unless the file's SHA-256 is the asset's "sha256".
+    /// </summary>
+    internal static async Task CheckAssetAsync(string path, JsonElement asset, CancellationToken cancellation = default)
+    {
+        if (!await MatchesAsync(path, asset.GetProperty("sha256").GetString(), cancellation))
+            throw new InvalidDataException("The downloaded file does not match its SHA-256. Nothing was replaced.");
+    }
+
+    internal static async Task<bool> MatchesAsync(string path, string? sha256, CancellationToken cancellation = default)
+    {
+        await using var stream = File.OpenRead(path);
+        return Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellation)).Equals(sha256, StringComparison.OrdinalIgnoreCase);
+    }
 }
 
 internal static class ReleaseStatus

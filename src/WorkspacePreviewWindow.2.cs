@@ -283,6 +283,8 @@ public sealed partial class WorkspacePreviewWindow : Window
         // failure is logged rather than thrown, so the row actions and the update check still run.
         channel.SelectionChanged += (_, _) =>
         {
+            // Setting the resolved default channel at start-up neither saves it nor checks.
+            if (settingDefaultChannel) return;
             if (!IsDanabotModelProfile)
             {
                 try { Launcher.WriteChannelPreference(SelectedChannel); }
@@ -475,12 +477,8 @@ public sealed partial class WorkspacePreviewWindow : Window
                 _ = CloseAppAsync();
             }
         };
-        // The handler on the static SystemParameters event must be removed here, or the static
-        // event would keep this window alive after it closes. Cancelling the lifetime token ends
-        // any work started with it.
-        Closed += (_, _) => {
-            SystemParameters.StaticPropertyChanged -= animationPreferenceChanged;
-            lifetime.Cancel();
-        };
+        // The channel, update and closing handlers, including the removal of the handler on the
+        // static SystemParameters event and the cancellation of the lifetime token.
+        AttachWorkspaceHandlers(liveWorkspace, sourceWorkspace, completeUpdate, updateManifest, animationPreferenceChanged);
     }
 }

@@ -15,11 +15,11 @@ namespace Soldetix.EndUserInstaller;
 
 public sealed partial class WorkspacePreviewWindow : Window
 {
-    static Button Command(string icon, string text, Action action)
+    internal static Button Command(string icon, string text, Action action)
     { var content = new StackPanel { Orientation = Orientation.Horizontal }; content.Children.Add(new TextBlock { Text = icon, FontFamily = new("Segoe MDL2 Assets"), FontSize = 16, Width = 22, VerticalAlignment = VerticalAlignment.Center }); content.Children.Add(new TextBlock { Text = text, Margin = new(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center }); var button = new Button { Content = content, Height = 40, Padding = new(12, 0, 12, 0), ToolTip = text }; AutomationProperties.SetName(button, text); button.Click += (_, _) => action(); return button; }
     static Button IconButton(string icon, string name, Action action)
     { var button = new Button { Content = new TextBlock { Text = icon, FontFamily = new("Segoe MDL2 Assets"), FontSize = 14 }, Width = 36, Height = 36, Padding = new(0), ToolTip = name }; AutomationProperties.SetName(button, name); button.Click += (_, _) => action(); return button; }
-    static TextBlock Label(string text, double size, Brush brush, FontWeight? weight = null, Thickness? margin = null) => new() { Text = text, FontSize = size, Foreground = brush, FontWeight = weight ?? FontWeights.Normal, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = margin ?? new(0) };
+    internal static TextBlock Label(string text, double size, Brush brush, FontWeight? weight = null, Thickness? margin = null) => new() { Text = text, FontSize = size, Foreground = brush, FontWeight = weight ?? FontWeights.Normal, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = margin ?? new(0) };
     static Brush ColorBrush(string value) => (Brush)new BrushConverter().ConvertFromString(value)!;
     /// <summary>
     /// Hold the start value for 50 ms, then ease toward the target. For example, ms = 300 gives a
@@ -27,7 +27,7 @@ public sealed partial class WorkspacePreviewWindow : Window
     /// </summary>
     static DoubleAnimationUsingKeyFrames Animation(double from, double to, int ms)
     { var animation = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(ms + 50), FillBehavior = FillBehavior.HoldEnd, KeyFrames = [new DiscreteDoubleKeyFrame(from, KeyTime.FromTimeSpan(TimeSpan.Zero)), new DiscreteDoubleKeyFrame(from, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(50))), new SplineDoubleKeyFrame(to, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(ms + 50)), new KeySpline(.3, 0, .15, 1))] }; return animation; }
-    static Style MakeButtonStyle()
+    internal static Style MakeButtonStyle()
     {
         var style = new Style(typeof(Button));
         style.Setters.Add(new Setter(Control.BackgroundProperty, ColorBrush("#303336")));
@@ -124,17 +124,7 @@ public sealed partial class WorkspacePreviewWindow : Window
             var version = selectedManifest is null ? null : selectedManifest.RootElement.GetProperty("version").GetString();
             if (selectedManifest is null)
             {
-                using var response = await http.GetAsync("https://api.github.com/repos/velnerix/soldetix-orchestrator/releases?per_page=30", lifetime.Token);
-                response.EnsureSuccessStatusCode(); using var releases = JsonDocument.Parse(await response.Content.ReadAsStringAsync(lifetime.Token));
-                // Drafts are skipped. The first match is taken in the order the API returns the
-                // list.
-                var candidates = releases.RootElement.EnumerateArray().Where(r => !r.GetProperty("draft").GetBoolean()).ToArray();
-                var match = candidates.FirstOrDefault(r => r.GetProperty("prerelease").GetBoolean() == (selected == 1));
-                // Beta falls back to the first non-draft stable release when the listing has no
-                // prerelease. Stable never falls back to a prerelease.
-                if (match.ValueKind == JsonValueKind.Undefined && selected == 1) match = candidates.FirstOrDefault(r => !r.GetProperty("prerelease").GetBoolean());
-                if (match.ValueKind == JsonValueKind.Undefined) throw new InvalidOperationException("No release on this channel.");
-                version = match.GetProperty("tag_name").GetString() ?? "unknown";
+                version = await InstallerWindow.ListedReleaseAsync(http, selected, lifetime.Token);
             }
             string? installed = null; var marker = Path.Combine(InstalledRoot, ".soldetix-install-marker");
             // A marker that is malformed or lacks compiledInstall.version leaves installed null,
@@ -153,7 +143,7 @@ public sealed partial class WorkspacePreviewWindow : Window
             {
                 // Use the channel manifest when one was read. Otherwise download the manifest
                 // attached to the release tag.
-                var json = selectedManifest is null ? await http.GetStringAsync($"https://github.com/velnerix/soldetix-orchestrator/releases/download/{Uri.EscapeDataString(version)}/soldetix-release-manifest.json", lifetime.Token) : selectedManifest.RootElement.GetRawText();
+                var json = selectedManifest is null ? await http.GetStringAsync(InstallerWindow.ListedManifest(version), lifetime.Token) : selectedManifest.RootElement.GetRawText();
                 using var manifest = JsonDocument.Parse(json);
                 // Only the Windows x64 installer asset is compared. If the manifest lists no such
                 // asset, the version comparison result stands.
@@ -193,45 +183,16 @@ public sealed partial class WorkspacePreviewWindow : Window
         // so its failures can be reported in the dialog.
         var diagnose = Command("\uE9D9", "Run doctor", () => { });
         AutomationProperties.SetAutomationId(diagnose, "run-doctor");
-        async void Diagnose(object _, RoutedEventArgs __)
-        {
-            try
-            {
-                diagnose.IsEnabled = false; result.Text = "Running doctor..."; result.Foreground = Muted; Record("Running installation doctor...");
-                using var response = await WebGui.PostAsync("repair-diagnose", lifetime.Token);
-                // Any entry whose level is not "ok" counts as one problem.
-                var problems = response.RootElement.GetProperty("results").EnumerateArray().Count(r => r.GetProperty("level").GetString() != "ok");
-                // Refresh the layout so the new result text and colour appear straight away.
-                result.Text = problems == 0 ? "No issues found." : $"Found {problems} thing(s) to repair."; result.Foreground = problems == 0 ? Green : ColorBrush("#E5A938"); Window.GetWindow(result)?.UpdateLayout();
-                Record(problems == 0 ? "Installation doctor passed" : $"Installation doctor found {problems} issue(s)");
-            } catch (Exception exception) { result.Text = exception.Message; result.Foreground = Muted; Record("Doctor: " + exception.Message); } finally { diagnose.IsEnabled = true; }
-        }
-        diagnose.Click += Diagnose;
-        // Wait for the repair bridge when the dialog loads and report readiness in the result
-        // line. Bridge errors are shown there instead of being thrown.
-        RoutedEventHandler loaded = async (_, __) => { try { await WebGui.WaitAsync(lifetime.Token); diagnose.IsEnabled = true; result.Text = "Ready to check this installation."; } catch (Exception exception) { result.Text = exception.Message; Record("Repair bridge: " + exception.Message); } };
-        dialog.Loaded += loaded;
+        diagnose.Click += async (_, _) => await RunDoctorAsync(diagnose, result);
         // Insert each button before the last child so the result label stays at the bottom. The
         // final order is the heading, description, doctor, repair, save, then result.
         panel.Children.Insert(panel.Children.Count - 1, diagnose);
-        var repair = Command("\uE90F", "Open repair installer", () =>
-        {
-            if (!PrepareHandoff("Fix installation", "Repair Soldetix.View.Pipeline Application files while your backend server and Microsoft Office files stay untouched.", "Repair release files")) return;
-            var bootstrap = Path.Combine(InstalledRoot, "bootstrap", "SoldetixOrchestratorInstaller.exe");
-            // Without the bootstrap launcher the repair cannot start, so stop here and point the
-            // user to the browser installer.
-            if (!File.Exists(bootstrap)) { Record("Repair failed: launcher missing"); StartBlocked("Repair", "Use browser install/update", "Repair launcher is missing from this installation."); return; }
-            StageLauncher(bootstrap); Record("Starting repair installer");
-            // Only a live workspace launches the staged repair installer. Otherwise the dialog
-            // closes and the user is sent to the browser installer.
-            if (liveWorkspace) StartLauncher(dialog); else { dialog.Close(); StartBlocked("Repair", "Use browser install/update", "The old installation preview is retired. Use the browser installer until the repair handoff is ready."); }
-        });
+        // The repair opens the embedded installer, where the user confirms it.
+        var repair = Command("\uE90F", "Open repair installer", () => Repair(dialog));
         repair.Margin = new(0, 10, 0, 0); AutomationProperties.SetAutomationId(repair, "open-repair-installer");
         panel.Children.Insert(panel.Children.Count - 1, repair);
-        // The report is written next to the log file and its path is copied to the clipboard. The
-        // body holds the bridge's state when the bridge is configured, otherwise the visible log
-        // text. The bridge call blocks the UI thread until it returns.
-        var save = Command("\uE74E", "Save diagnostic report", () => { var path = Path.Combine(Path.GetDirectoryName(LogPath)!, "Soldetix-Diagnostic-Report.txt"); File.WriteAllText(path, $"Soldetix Orchestrator diagnostic report - {DateTime.Now:u}\r\nInstalled: {InstalledRoot}\r\nStart: {Environment.GetEnvironmentVariable("CODY_COMPILED_START_CMD") ?? "not installed"}\r\nHost: {GuiHost}\r\nServer: {BackendHost}\r\nPipeline: HTTP {FrontendInformationProductVersion()}; WebSocket {ReleaseStatus.PipelineVersion}\r\n\r\n" + (WebGui.IsConfigured ? WebGui.GetAsync().GetAwaiter().GetResult().RootElement.GetRawText() : LogBox.Text)); Clipboard.SetText(path); Record("Saved diagnostic report to " + path); });
+        // The report holds versions, flags and update stages, saved where the user chooses.
+        var save = Command("\uE74E", "Save diagnostic report", () => SaveReport(result));
         AutomationProperties.SetAutomationId(save, "save-diagnostic-report");
         panel.Children.Insert(panel.Children.Count - 1, save);
         dialog.ShowDialog();

@@ -21,12 +21,12 @@ public sealed partial class WorkspacePreviewWindow : Window
 {
     private sealed partial record LocalModelOption(string Id, string Label, bool Fits = true, string[]? Providers = null, string? GgufFile = null, string[]? Aliases = null);
 
-    private static readonly Brush Canvas = ColorBrush("#18191B");
-    private static readonly Brush Surface = ColorBrush("#202224");
-    private static readonly Brush Line = ColorBrush("#36383B");
-    private static readonly Brush Ink = ColorBrush("#F0F1ED");
-    private static readonly Brush Muted = ColorBrush("#A6AAA9");
-    private static readonly Brush Green = ColorBrush("#BCE5B2");
+    internal static readonly Brush Canvas = ColorBrush("#18191B");
+    internal static readonly Brush Surface = ColorBrush("#202224");
+    internal static readonly Brush Line = ColorBrush("#36383B");
+    internal static readonly Brush Ink = ColorBrush("#F0F1ED");
+    internal static readonly Brush Muted = ColorBrush("#A6AAA9");
+    internal static readonly Brush Green = ColorBrush("#BCE5B2");
     private static readonly Brush Cyan = ColorBrush("#83D5DA");
 
     private async Task RunModelSetupCore(string action, string? provider, string? model, bool fallback, string? key)

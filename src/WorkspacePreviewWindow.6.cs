@@ -55,22 +55,10 @@ public sealed partial class WorkspacePreviewWindow : Window
                 }
             }
 
-            // resumeSetup records that setup was shown for an update, so Home() at the end does
-            // not replace the setup view.
-            var resumeSetup = completeUpdate;
-            if (completeUpdate && liveWorkspace && !sourceWorkspace)
-            {
-                ShowSetup(false);
-                if (setupInstaller is { } installer)
-                {
-                    installer.UpdateManifest = updateManifest;
-                    Record("Launcher updated. Completing the application update...");
-                    await installer.StartInstallationAsync();
-                    // The manifest is cleared after one run so later installs resolve their own
-                    // release.
-                    installer.UpdateManifest = null;
-                }
-            }
+            // resumeSetup records that setup was shown for setup mode or an update, so Home() at
+            // the end does not replace the setup view. The constructor's Loaded handler completes
+            // a pending update.
+            var resumeSetup = setupMode;
             updateTimer.Start();
             if (Environment.GetEnvironmentVariable("SOLDETIX_SKIP_UPDATE") != "1")
             {
@@ -120,21 +108,17 @@ public sealed partial class WorkspacePreviewWindow : Window
             // wait.
             lifetime.Cancel();
         };
-        channel.SelectionChanged += async (_, _) =>
+        channel.SelectionChanged += (_, _) =>
         {
             if (settingDefaultChannel)
             {
                 return;
             }
-            // Index 1 is beta; every other index maps to prod.
+            // Index 1 is beta; every other index maps to prod. The constructor's handler saves the
+            // choice and checks for updates.
             var selectedChannel = channel.SelectedIndex == 1 ? "beta" : "prod";
-            InstallerWindow.SavedChannel = selectedChannel;
             setupInstaller?.SelectChannel(selectedChannel, applyAfterVerification: true);
             Record($"Channel: {channel.SelectedItem}");
-            if (Environment.GetEnvironmentVariable("SOLDETIX_SKIP_UPDATE") != "1")
-            {
-                await CheckUpdatesAsync();
-            }
         };
     }
 
