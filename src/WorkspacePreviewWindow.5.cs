@@ -28,6 +28,7 @@ public sealed partial class WorkspacePreviewWindow : Window
     internal static readonly Brush Muted = ColorBrush("#A6AAA9");
     internal static readonly Brush Green = ColorBrush("#BCE5B2");
     private static readonly Brush Cyan = ColorBrush("#83D5DA");
+    private static readonly Brush Red = ColorBrush("#F08A80");
 
     private async Task RunModelSetupCore(string action, string? provider, string? model, bool fallback, string? key)
     {

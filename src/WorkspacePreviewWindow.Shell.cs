@@ -13,7 +13,6 @@ public sealed partial class WorkspacePreviewWindow : Window
     readonly List<Button> navigation = new();
     Button launchButton, repairButton; TextBlock launcherVersions; FrameworkElement launcherPage;
     bool sidebarCollapsed, allowClose;
-    static readonly Brush Red = ColorBrush("#F08A80");
     static readonly Brush Marked = ColorBrush("#2A3830");
 
     Button Nav(string icon, string text, string automationId, Action action)
