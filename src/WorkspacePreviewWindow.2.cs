@@ -479,6 +479,6 @@ public sealed partial class WorkspacePreviewWindow : Window
         };
         // The channel, update and closing handlers, including the removal of the handler on the
         // static SystemParameters event and the cancellation of the lifetime token.
-        AttachWorkspaceHandlers(liveWorkspace, sourceWorkspace, completeUpdate, updateManifest, animationPreferenceChanged);
+        AttachWorkspaceHandlers(liveWorkspace, sourceWorkspace, completeUpdate, animationPreferenceChanged);
     }
 }

@@ -15,7 +15,7 @@ namespace Soldetix.EndUserInstaller;
 
 public sealed partial class WorkspacePreviewWindow : Window
 {
-    internal static Button Command(string icon, string text, Action action)
+    static Button Command(string icon, string text, Action action)
     { var content = new StackPanel { Orientation = Orientation.Horizontal }; content.Children.Add(new TextBlock { Text = icon, FontFamily = new("Segoe MDL2 Assets"), FontSize = 16, Width = 22, VerticalAlignment = VerticalAlignment.Center }); content.Children.Add(new TextBlock { Text = text, Margin = new(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center }); var button = new Button { Content = content, Height = 40, Padding = new(12, 0, 12, 0), ToolTip = text }; AutomationProperties.SetName(button, text); button.Click += (_, _) => action(); return button; }
     static Button IconButton(string icon, string name, Action action)
     { var button = new Button { Content = new TextBlock { Text = icon, FontFamily = new("Segoe MDL2 Assets"), FontSize = 14 }, Width = 36, Height = 36, Padding = new(0), ToolTip = name }; AutomationProperties.SetName(button, name); button.Click += (_, _) => action(); return button; }

@@ -18,7 +18,7 @@ namespace Soldetix.EndUserInstaller;
 
 public sealed partial class WorkspacePreviewWindow : Window
 {
-    private void AttachWorkspaceHandlers(bool liveWorkspace, bool sourceWorkspace, bool completeUpdate, string? updateManifest, PropertyChangedEventHandler animationPreferenceChanged)
+    private void AttachWorkspaceHandlers(bool liveWorkspace, bool sourceWorkspace, bool completeUpdate, PropertyChangedEventHandler animationPreferenceChanged)
     {
         Loaded += async (_, _) =>
         {
