@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Threading;
 
 namespace Soldetix.EndUserInstaller;
 
@@ -178,6 +179,9 @@ public sealed partial class WorkspacePreviewWindow : Window
 
     async Task CloseAppAsync()
     {
+        // Called from the Closing handler: the event ends before Close() is asked again, since
+        // WPF refuses Close() while the window is closing.
+        await Dispatcher.Yield();
         if (setupInstaller?.IsBusy == true)
         {
             if (MessageBox.Show(this, "An installation is running. Cancel it and close Soldetix?", "Close Soldetix", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
