@@ -100,10 +100,7 @@ public sealed partial class WorkspacePreviewWindow : Window
         var brush = new SolidColorBrush(Color.FromRgb(112, 184, 255));
         var link = new Hyperlink(new Run(name)) { Foreground = brush, TextDecorations = null, NavigateUri = new(url) };
         AutomationProperties.SetAutomationId(link, $"link-{name.ToLowerInvariant()}");
-        // Open the link in the default browser and mark the event handled so the hosting element
-        // does not also try to navigate.
-        link.RequestNavigate += (_, e) => { Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true }); e.Handled = true; };
-        link.MouseEnter += (_, _) => brush.Color = Color.FromRgb(167, 206, 255); link.MouseLeave += (_, _) => brush.Color = Color.FromRgb(112, 184, 255);
+        AttachLinkAnimation(link, url, brush);
         return new TextBlock { FontSize = 12, Margin = new(6, 5, 12, 5), Inlines = { link } };
     }
     static string InstalledRoot => InstallerWindow.InstalledRoot;
