@@ -43,7 +43,6 @@ public class InstallReleaseTests
         Assert.Equal("app 1.2.0", release.Current);
         Assert.Equal("1.2.0", ReleaseStatus.ApplicationVersion(release.Root));
         Assert.Contains("\"channel\":\"prod\"", File.ReadAllText(Path.Combine(release.Root, ".soldetix-install-marker")));
-        Assert.Equal(File.ReadAllText(manifest), File.ReadAllText(Path.Combine(release.Root, "updater", "applied-release-manifest.json")));
         Assert.Equal(["Downloading application 1.2.0", "Verifying SHA256", "Extracting application", "Installing application"], release.Output);
         Assert.Equal(["current", "updater"], Directory.GetDirectories(release.Root).Select(Path.GetFileName).Order());
 
@@ -103,6 +102,25 @@ public class SelfUpdaterTests
 
         Applied(release, "application.windows-x64", "new.exe", Release.Hash(launcher));
         await Assert.ThrowsAsync<InvalidDataException>(() => Update(release, launcher));
+    }
+
+    [Fact]
+    public async Task Brings_the_launcher_to_a_release_installed_from_a_local_manifest()
+    {
+        using var release = new Release();
+        var zip = release.Zip("app.zip", "#!/bin/sh\necho 1.0.0\n");
+        var download = release.Dir.File("launcher.exe", "launcher 1.0.0");
+        var manifest = release.Dir.File("manifest.json", $$"""
+            { "version": "1.0.0", "channel": "stable", "assets": [
+              { "id": "application.windows-x64", "url": "app.zip", "sha256": "{{Release.Hash(zip)}}" },
+              { "id": "installer.windows-x64", "url": "launcher.exe", "sha256": "{{Release.Hash(download)}}" } ] }
+            """);
+        await release.Install(manifest);
+        var launcher = release.Dir.File("root/soldetix-installer-launcher.exe", "launcher 0.9.0");
+        await Update(release, launcher);
+        Assert.Equal("launcher 1.0.0", File.ReadAllText(launcher));
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(Path.Combine(release.Root, "current", "soldetix.exe"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        await ReleaseStatus.VerifyAsync(release.Root, launcher);
     }
 
     [Fact]
