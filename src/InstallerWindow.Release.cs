@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Reflection;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 
 namespace Soldetix.EndUserInstaller;
 
@@ -141,15 +140,7 @@ public sealed partial class InstallerWindow
             }
             else output($"Application {version} is already installed");
             Directory.CreateDirectory(Path.Combine(root, "updater"));
-            // The applied copy lives in updater/, so a path beside a local manifest is recorded in
-            // full for the self-update to find the same asset.
-            var applied = JsonNode.Parse(document.RootElement.GetRawText())!;
-            var normalized = ReleaseManifest.Normalize(source)!;
-            if (!normalized.StartsWith("https://", StringComparison.Ordinal))
-                foreach (var item in applied["assets"]!.AsArray())
-                    if (item?["url"] is JsonValue value && value.TryGetValue<string>(out var url) && !(Uri.TryCreate(url, UriKind.Absolute, out var uri) && !uri.IsFile))
-                        item["url"] = Path.GetFullPath(url, Path.GetDirectoryName(normalized)!);
-            await File.WriteAllTextAsync(Path.Combine(root, "updater", "applied-release-manifest.json"), applied.ToJsonString(), CancellationToken.None);
+            await File.WriteAllTextAsync(Path.Combine(root, "updater", "applied-release-manifest.json"), ReleaseManifest.Applied(document, source), CancellationToken.None);
             await File.WriteAllTextAsync(Path.Combine(root, MarkerName), JsonSerializer.Serialize(new { compiledInstall = new { version, channel } }), CancellationToken.None);
             return version;
         }

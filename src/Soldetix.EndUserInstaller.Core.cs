@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace Soldetix.EndUserInstaller;
 
@@ -172,8 +173,8 @@ internal static class ReleaseManifest
     {
         var url = asset.GetProperty("url").GetString() ?? "";
         var manifest = Normalize(manifestSource)!;
-        var localManifest = !(Uri.TryCreate(manifest, UriKind.Absolute, out var manifestUri) && manifestUri.Scheme == Uri.UriSchemeHttps);
-        var remote = Uri.TryCreate(url, UriKind.Absolute, out var uri) && !uri.IsFile;
+        var localManifest = LocalManifest(manifest);
+        var remote = Remote(url, out var uri);
         if (remote && uri!.Scheme != Uri.UriSchemeHttps || !remote && !localManifest)
             throw new InvalidDataException("A release asset must be an HTTPS URL or a path beside a local manifest.");
         await using var source = remote
@@ -181,6 +182,25 @@ internal static class ReleaseManifest
             : File.OpenRead(Path.GetFullPath(url, Path.GetDirectoryName(manifest)!));
         await using var target = File.Create(destination);
         await source.CopyToAsync(target, cancellation);
+    }
+
+    static bool LocalManifest(string manifest) => !(Uri.TryCreate(manifest, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps);
+
+    static bool Remote(string url, out Uri? uri) => Uri.TryCreate(url, UriKind.Absolute, out uri) && !uri.IsFile;
+
+    /// <summary>
+    /// The manifest as an installation records it in updater/: each path beside a local manifest
+    /// made full, so that DownloadAssetAsync finds the same file from the copy.
+    /// </summary>
+    internal static string Applied(JsonDocument manifest, string manifestSource)
+    {
+        var applied = JsonNode.Parse(manifest.RootElement.GetRawText())!;
+        var source = Normalize(manifestSource)!;
+        if (LocalManifest(source))
+            foreach (var item in applied["assets"]!.AsArray())
+                if (item?["url"] is JsonValue value && value.TryGetValue<string>(out var url) && !Remote(url, out _))
+                    item["url"] = Path.GetFullPath(url, Path.GetDirectoryName(source)!);
+        return applied.ToJsonString();
     }
 
     /// <summary>
