@@ -45,6 +45,12 @@ public sealed partial class WorkspacePreviewWindow : Window
                     channel.SelectedIndex = releaseChannel == "beta" ? 1 : 0;
                     setupInstaller?.SelectChannel(releaseChannel, applyAfterVerification: false);
                 }
+                catch (Exception exception)
+                {
+                    // The channel selected at construction stays, and start-up goes on to the
+                    // update check and Home.
+                    Record("Release channel: " + exception.Message);
+                }
                 finally
                 {
                     // Resetting in finally keeps the handler live and the controls usable even if

@@ -36,15 +36,19 @@ public sealed partial class WorkspacePreviewWindow : Window
                     // The window may have begun closing between the read and this dispatch;
                     // posting to a torn-down view is skipped.
                     if (lifetime.IsCancellationRequested) return;
-                    core.PostWebMessageAsJson(line);
-                    // Each line is forwarded as raw JSON first; a line that is not valid JSON or
-                    // lacks "type" throws here after it was already posted.
-                    using var document = JsonDocument.Parse(line);
-                    if (document.RootElement.GetProperty("type").GetString() == "exit")
+                    try
                     {
-                        liveViews.Remove("tui");
-                        if (mode == "tui") status.Text = "Terminal exited. Select Terminal to reopen.";
+                        core.PostWebMessageAsJson(line);
+                        using var document = JsonDocument.Parse(line);
+                        if (document.RootElement.GetProperty("type").GetString() == "exit")
+                        {
+                            liveViews.Remove("tui");
+                            if (mode == "tui") status.Text = "Terminal exited. Select Terminal to reopen.";
+                        }
                     }
+                    // Each line is forwarded as raw JSON first; a line that is not JSON is dropped,
+                    // one with no string "type" is no exit, and the pump goes on to the next line.
+                    catch (Exception ex) when (ex is ArgumentException or JsonException or KeyNotFoundException or InvalidOperationException) { }
                 });
         }
         catch (Exception ex) when (ex is IOException or OperationCanceledException or InvalidOperationException) { }
