@@ -258,8 +258,7 @@ internal static class ReleaseStatus
         if (!hash.Equals(asset.GetProperty("sha256").GetString(), StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Launcher and application updates do not match yet. Retry installation.");
 
-        var info = new ProcessStartInfo(Path.Combine(root, "current", "soldetix.exe")) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true }
-            ;
+        var info = new ProcessStartInfo(Path.Combine(root, "current", "soldetix.exe")) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         info.ArgumentList.Add("--version");
         // Keeps the launched application from starting its own update during the check.
         info.Environment["SOLDETIX_SKIP_UPDATE"] = "1";

@@ -251,7 +251,7 @@ public sealed partial class WorkspacePreviewWindow : Window
             channel = channel.SelectedIndex == 1 ? "beta" : "stable",
             ready = InstallerWindow.IsInstallationReady,
             updateAvailable = applicationUpdateAvailable,
-            modelSetupVerified = modelSetupVerified,
+            modelSetupVerified,
             stages = updateStages.ToArray()
         };
         try

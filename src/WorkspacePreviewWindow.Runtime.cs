@@ -63,7 +63,7 @@ public sealed partial class WorkspacePreviewWindow : Window
                 {
                     // Strips ANSI CSI escape sequences such as colour codes so the Activity log
                     // shows plain text.
-                    var clean = System.Text.RegularExpressions.Regex.Replace(line, @"\x1b\[[0-?]*[ -/]*[@-~]", "");
+                    var clean = Regex.Replace(line, @"\x1b\[[0-?]*[ -/]*[@-~]", "");
                     await Dispatcher.InvokeAsync(() => Record($"{label}: {clean}"));
                 }
         }
@@ -88,7 +88,7 @@ public sealed partial class WorkspacePreviewWindow : Window
 
     async Task<string> StartLocalWebAsync()
     {
-        var root = sourceWorkspace ? SourceRoot() : InstalledRoot!;
+        var root = sourceWorkspace ? SourceRoot() : InstalledRoot;
         if (sourceWorkspace && !File.Exists(Path.Combine(root, "packages", "app", "dist", "index.html")))
             throw new FileNotFoundException("Build the local Web UI first: bun run --cwd packages/app build");
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -207,7 +207,7 @@ if (window === window.top && location.origin === ORIGIN) {
                 if (!Guid.TryParse(id, out Guid _)) return;
                 var code = document.RootElement.GetProperty("code").GetString() ?? "";
                 // Pairing codes are exactly six characters from A-Z and 2-9, for example "K7QX2M".
-                if (!System.Text.RegularExpressions.Regex.IsMatch(code, "^[A-Z2-9]{6}$")) throw new InvalidOperationException("Invalid pairing code");
+                if (!Regex.IsMatch(code, "^[A-Z2-9]{6}$")) throw new InvalidOperationException("Invalid pairing code");
                 // pairingPC guards the await below, so a second request during
                 // WorkspaceRuntime.Ensure cannot start a second connector.
                 if (pairingPC || localPC is { HasExited: false }) throw new InvalidOperationException("This PC already has a connector running. Disconnect it before pairing again.");

@@ -26,7 +26,7 @@ public sealed partial class WorkspacePreviewWindow : Window
     /// total of 350 ms. HoldEnd keeps the final value after the animation completes.
     /// </summary>
     static DoubleAnimationUsingKeyFrames Animation(double from, double to, int ms)
-    { var animation = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(ms + 50), FillBehavior = FillBehavior.HoldEnd, KeyFrames = [new DiscreteDoubleKeyFrame(from, KeyTime.FromTimeSpan(TimeSpan.Zero)), new DiscreteDoubleKeyFrame(from, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(50))), new SplineDoubleKeyFrame(to, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(ms + 50)), new KeySpline(.3, 0, .15, 1))] }; return animation; }
+    { return new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(ms + 50), FillBehavior = FillBehavior.HoldEnd, KeyFrames = [new DiscreteDoubleKeyFrame(from, KeyTime.FromTimeSpan(TimeSpan.Zero)), new DiscreteDoubleKeyFrame(from, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(50))), new SplineDoubleKeyFrame(to, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(ms + 50)), new KeySpline(.3, 0, .15, 1))] }; }
     internal static Style MakeButtonStyle()
     {
         var style = new Style(typeof(Button));

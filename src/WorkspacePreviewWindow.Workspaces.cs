@@ -22,13 +22,9 @@ using System.Windows.Shapes;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using TextDataFormat = System.Windows.DataFormats;
-using WinControls = System.Windows.Controls;
-using WinImage   = System.Windows.Controls.Image;
 using TextBox    = System.Windows.Controls.TextBox;
 using ComboBox   = System.Windows.Controls.ComboBox;
 using CheckBox   = System.Windows.Controls.CheckBox;
-using UiButton   = System.Windows.Controls.Button;
 using Path       = System.IO.Path;
 using Orientation = System.Windows.Controls.Orientation;
 
@@ -39,7 +35,7 @@ public sealed partial class WorkspacePreviewWindow : Window
     private Window MakeDialog(string name, StackPanel content)
     {
         var dialog = new Window { Title = "Soldetix - " + name, Owner = this, Width = 480, SizeToContent = SizeToContent.Height, MinHeight = 220, MaxHeight = 640, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Surface, Foreground = Ink, FontFamily = FontFamily };
-        dialog.Resources.Add(typeof(UiButton), MakeButtonStyle());
+        dialog.Resources.Add(typeof(Button), MakeButtonStyle());
         content.Margin = new Thickness(24);
         var close = Command("\uE711", "Close", dialog.Close);
         close.Margin = new Thickness(0, 18, 0, 0);
@@ -296,12 +292,11 @@ public sealed partial class WorkspacePreviewWindow : Window
         var root = sourceWorkspace ? SourceRoot() : await Task.Run(WorkspaceRuntime.Ensure, lifetime.Token);
         var assets = sourceWorkspace ? Path.Combine(root, ".cody", "workspace-preview", "terminal") : Path.Combine(root, "terminal");
         if (!File.Exists(Path.Combine(assets, "index.html"))) throw new FileNotFoundException("Run bun run script/build-workspace-assets.ts first.");
-        CoreWebView2 web;
         var browser = new WebView2CompositionControl { Focusable = true, IsTabStop = true };
         liveBrowsers.Add(browser);
         if (mode == "tui") SetView(browser);
         await browser.EnsureCoreWebView2Async(await LiveEnvironmentAsync("Terminal"));
-        web = browser.CoreWebView2;
+        var web = browser.CoreWebView2;
         web.Settings.AreHostObjectsAllowed = false; web.Settings.AreBrowserAcceleratorKeysEnabled = false; web.Settings.AreDefaultContextMenusEnabled = false;
         web.SetVirtualHostNameToFolderMapping("soldetix-terminal.local", assets, CoreWebView2HostResourceAccessKind.DenyCors);
         web.NavigationStarting += (_, e) => e.Cancel = !Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri) || uri.Scheme != "https" || uri.Host != "soldetix-terminal.local";
