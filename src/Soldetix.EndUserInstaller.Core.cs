@@ -229,7 +229,7 @@ internal static class ReleaseStatus
     {
         try
         {
-            using var document = JsonDocument.Parse(File.ReadAllText(Path.Combine(root, ".soldetix-install-marker")));
+            using var document = JsonDocument.Parse(File.ReadAllText(Path.Combine(root, InstallerWindow.MarkerName)));
             var version = document.RootElement.GetProperty("compiledInstall").GetProperty("version").GetString() ?? "unknown";
             // Any version that does not match the pattern is reported as "unknown", while a
             // missing or unreadable marker becomes "not installed".

@@ -122,8 +122,7 @@ public sealed partial class WorkspacePreviewWindow : Window
             }
             // Index 1 is beta; every other index maps to prod. The constructor's handler saves the
             // choice and checks for updates.
-            var selectedChannel = channel.SelectedIndex == 1 ? "beta" : "prod";
-            setupInstaller?.SelectChannel(selectedChannel, applyAfterVerification: true);
+            setupInstaller?.SelectChannel(SelectedChannel, applyAfterVerification: true);
             Record($"Channel: {channel.SelectedItem}");
         };
     }
@@ -159,7 +158,7 @@ public sealed partial class WorkspacePreviewWindow : Window
         try
         {
             var root = InstalledRoot;
-            var cli = Path.Combine(root, "current", "soldetix.exe");
+            var cli = CompiledCLI;
             if (!File.Exists(cli))
             {
                 throw new FileNotFoundException("CLI is missing. Open the repair installer below.");

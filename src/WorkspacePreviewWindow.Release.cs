@@ -43,7 +43,7 @@ public sealed partial class WorkspacePreviewWindow : Window
                 await Task.Run(() =>
                 {
                     if (!File.Exists(Path.Combine(root, InstallerWindow.MarkerName))) return;
-                    if (!File.Exists(Path.Combine(root, "current", "soldetix.exe")))
+                    if (!File.Exists(CompiledCLI))
                         throw new InvalidOperationException("The Soldetix application files are missing. Use Fix installation to repair them.");
                     if (ReleaseStatus.ApplicationVersion(root) is "unknown" or "not installed")
                         throw new InvalidOperationException("The installed Soldetix version can't be read. Use Fix installation to repair it.");

@@ -362,7 +362,7 @@ public sealed partial class WorkspacePreviewWindow : Window
             setupInstaller?.DisposeEmbedded();
             setupRepair = forceRepair;
         // Note that this channel is named "prod", while the self-updater calls it "stable".
-        setupInstaller = new InstallerWindow(channel.SelectedIndex == 1 ? "beta" : "prod", forceRepair, embedded: true);
+        setupInstaller = new InstallerWindow(SelectedChannel, forceRepair, embedded: true);
         setupInstaller.BeforeInstall = PrepareForInstallation;
         if (InstallerWindow.IsInstallationReady) setupInstaller.SetUpgradeLabel(forceRepair);
         setupInstaller.NavigationRequested += OpenLink;

@@ -123,7 +123,7 @@ public sealed partial class WorkspacePreviewWindow : Window
             {
                 version = await InstallerWindow.ListedReleaseAsync(http, selected, lifetime.Token);
             }
-            string? installed = null; var marker = Path.Combine(InstalledRoot, ".soldetix-install-marker");
+            string? installed = null; var marker = Path.Combine(InstalledRoot, InstallerWindow.MarkerName);
             // A marker that is malformed or lacks compiledInstall.version leaves installed null,
             // the same as no marker.
             if (File.Exists(marker)) try { using var document = JsonDocument.Parse(await File.ReadAllTextAsync(marker, lifetime.Token)); installed = document.RootElement.GetProperty("compiledInstall").GetProperty("version").GetString(); } catch (JsonException) { } catch (KeyNotFoundException) { }
