@@ -284,7 +284,7 @@ public sealed partial class WorkspacePreviewWindow : Window
         await OpenWebInBrowserAsync();
     }
 
-    private void OpenSite(object sender, RoutedEventArgs eventArguments)
+    private void GoBackInSite(object sender, RoutedEventArgs eventArguments)
     {
         // Back navigates within the embedded site first and falls back to the home page only when
         // there is no history.

@@ -210,20 +210,20 @@ if (window === window.top && location.origin === ORIGIN) {
                 if (!Regex.IsMatch(code, "^[A-Z2-9]{6}$")) throw new InvalidOperationException("Invalid pairing code");
                 // pairingPC guards the await below, so a second request during
                 // WorkspaceRuntime.Ensure cannot start a second connector.
-                if (pairingPC || localPC is { HasExited: false }) throw new InvalidOperationException("This PC already has a connector running. Disconnect it before pairing again.");
+                if (pairingPC || localPCConnector is { HasExited: false }) throw new InvalidOperationException("This PC already has a connector running. Disconnect it before pairing again.");
                 pairingPC = true;
                 starting = true;
                 var endpoint = new UriBuilder(origin) { Scheme = "ws", Path = "/ws/agent" }.Uri.AbsoluteUri;
                 if (sourceWorkspace)
-                    localPC = StartOwnedProcess(Executable("bun"),
+                    localPCConnector = StartOwnedProcess(Executable("bun"),
                         Path.Combine(SourceRoot(), "packages", "soldetix", "src", "server", "agent", "connect.mjs"), code, "--ws", endpoint);
                 else
                 {
                     var node = await Task.Run(WorkspaceRuntime.Ensure, lifetime.Token);
-                    localPC = StartOwnedProcess(Path.Combine(node, "node.exe"), Path.Combine(node, "connect.mjs"), code, "--ws", endpoint);
+                    localPCConnector = StartOwnedProcess(Path.Combine(node, "node.exe"), Path.Combine(node, "connect.mjs"), code, "--ws", endpoint);
                 }
-                _ = DrainLogAsync(localPC.StandardOutput, "PC");
-                _ = DrainLogAsync(localPC.StandardError, "PC");
+                _ = DrainLogAsync(localPCConnector.StandardOutput, "PC");
+                _ = DrainLogAsync(localPCConnector.StandardError, "PC");
                 Record("Starting local PC connector with current user permissions");
             }
             catch (Exception ex) { error = ex.Message; }

@@ -130,7 +130,7 @@ public sealed partial class WorkspacePreviewWindow : Window
         {
             siteBrowser = new WebView2CompositionControl();
             var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(12, 6, 12, 6) };
-            bar.Children.Add(IconButton("\uE72B", "Back", () => OpenSite(this, new RoutedEventArgs())));
+            bar.Children.Add(IconButton("\uE72B", "Back", () => GoBackInSite(this, new RoutedEventArgs())));
             bar.Children.Add(IconButton("\uE72C", "Reload", () => ReloadSite(this, new RoutedEventArgs())));
             bar.Children.Add(IconButton("\uE8A7", "Open in browser", () => OpenSiteExternally(siteBrowser.Source?.AbsoluteUri ?? pendingPage)));
             var view = new DockPanel();

@@ -235,7 +235,7 @@ public sealed partial class WorkspacePreviewWindow : Window
      try { if (!process.HasExited) { process.Kill(true); process.WaitForExit(5000); } } catch (InvalidOperationException) { }
      process.Dispose();
     }
-    ownedProcesses.Clear(); liveViews.Clear(); workspaceWeb = null; workspaceWebOrigin = null; localPC = null; localWebServer = null; localWebServerTask = null;
+    ownedProcesses.Clear(); liveViews.Clear(); workspaceWeb = null; workspaceWebOrigin = null; localPCConnector = null; localWebServer = null; localWebServerTask = null;
    }
 
     static string SourceRoot()

@@ -44,7 +44,7 @@ public sealed partial class WorkspacePreviewWindow : Window
     /// </summary>
     static bool MotionEnabled => SystemParameters.ClientAreaAnimation;
     bool cleanupRegistered;
-    Process localPC; bool pairingPC; Task<string> localWebServerTask; Process localWebServer; bool openingExternalWeb, openingPCSettings, pendingPCSettings;
+    Process localPCConnector; bool pairingPC; Task<string> localWebServerTask; Process localWebServer; bool openingExternalWeb, openingPCSettings, pendingPCSettings;
     CoreWebView2 workspaceWeb; string workspaceWebOrigin;
     string modelProgressStage; bool modelProgressActive;
     bool modelSetupCancelled, modelSetupVerified, onlineModelPrimary;
