@@ -253,9 +253,7 @@ internal static class ReleaseStatus
 
         var asset = manifest.RootElement.GetProperty("assets").EnumerateArray()
             .First(item => item.GetProperty("id").GetString() == "installer.windows-x64");
-        await using var stream = File.OpenRead(launcher);
-        var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream));
-        if (!hash.Equals(asset.GetProperty("sha256").GetString(), StringComparison.OrdinalIgnoreCase))
+        if (!await ReleaseManifest.MatchesAsync(launcher, asset.GetProperty("sha256").GetString()))
             throw new InvalidOperationException("Launcher and application updates do not match yet. Retry installation.");
 
         var info = new ProcessStartInfo(Path.Combine(root, "current", "soldetix.exe")) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };

@@ -148,7 +148,7 @@ public sealed partial class WorkspacePreviewWindow : Window
                 if (launcher.ValueKind != JsonValueKind.Undefined)
                 {
                     if (!File.Exists(InstalledLauncher)) different = true;
-                    else { await using var stream = File.OpenRead(InstalledLauncher); different = !Convert.ToHexString(await SHA256.HashDataAsync(stream, lifetime.Token)).Equals(launcher.GetProperty("sha256").GetString(), StringComparison.OrdinalIgnoreCase); }
+                    else different = !await ReleaseManifest.MatchesAsync(InstalledLauncher, launcher.GetProperty("sha256").GetString(), lifetime.Token);
                 }
             }
             var result = installed is null ? $"Available: {version}" : different ? $"Channel release available: {version}" : $"Installed v{installed}";
